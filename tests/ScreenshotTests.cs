@@ -6,7 +6,7 @@ using DranoNex.ScreenshotCreator;
 using UnityEngine;
 using Xunit;
 
-// The engine's state is static, so the tests run one at a time and destroy every GameObject they make.
+// The engine's state is static, so the tests run one at a time and destroy every camera they make.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class ScreenshotTests : IDisposable
