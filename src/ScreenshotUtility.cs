@@ -83,6 +83,13 @@ namespace DranoNex.ScreenshotCreator
             // create a temporary render texture if needed
             if (renderTexture == null || renderTexture.width != texWidth || renderTexture.height != textHeight || renderTextureAntiAliasing != renderTextureMSAA)
             {
+                // free the textures of the previous size before replacing them
+                if (renderTexture != null)
+                {
+                    Object.Destroy(renderTexture);
+                    Object.Destroy(renderTextureBlitDestinationTexture);
+                }
+
                 // allocate the render texture and the texture
                 renderTexture = new RenderTexture(texWidth, textHeight, 32, RenderTextureFormat.ARGB32);
                 renderTextureBlitDestinationTexture = new RenderTexture(texWidth, textHeight, 32, RenderTextureFormat.ARGB32);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BigGustave;
 using DranoNex.ScreenshotCreator;
 using UnityEngine;
@@ -140,5 +141,19 @@ public class ScreenshotTests : IDisposable
 
         Assert.Equal(allowAlphaChannel, png.HasAlphaChannel);
         Assert.Equal(alpha, png.GetPixel(0, 0).A);
+    }
+
+    [Fact]
+    public void RenderCameraDestroysItsOldTexturesWhenTheSizeChanges()
+    {
+        Camera camera = MakeCamera(0, Red, Full);
+        ScreenshotUtility.RenderCamera(camera, null, 2, 2, 1, false, false);
+        FieldInfo[] fields = { typeof(ScreenshotUtility).GetField("renderTexture", BindingFlags.NonPublic | BindingFlags.Static),
+                               typeof(ScreenshotUtility).GetField("renderTextureBlitDestinationTexture", BindingFlags.NonPublic | BindingFlags.Static) };
+        object[] old = Array.ConvertAll(fields, field => field.GetValue(null));
+
+        ScreenshotUtility.RenderCamera(camera, null, 3, 2, 1, false, false);
+
+        Assert.All(old, texture => Assert.True((RenderTexture)texture == null));
     }
 }
