@@ -83,7 +83,7 @@ namespace DranoNex.ScreenshotCreator
             // create a temporary render texture if needed
             if (renderTexture == null || renderTexture.width != texWidth || renderTexture.height != textHeight || renderTextureAntiAliasing != renderTextureMSAA)
             {
-                // free the textures of the previous size before replacing them
+                // free the previous textures before replacing them
                 if (renderTexture != null)
                 {
                     Object.Destroy(renderTexture);

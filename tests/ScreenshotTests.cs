@@ -148,9 +148,8 @@ public class ScreenshotTests : IDisposable
     {
         Camera camera = MakeCamera(0, Red, Full);
         ScreenshotUtility.RenderCamera(camera, null, 2, 2, 1, false, false);
-        FieldInfo[] fields = { typeof(ScreenshotUtility).GetField("renderTexture", BindingFlags.NonPublic | BindingFlags.Static),
-                               typeof(ScreenshotUtility).GetField("renderTextureBlitDestinationTexture", BindingFlags.NonPublic | BindingFlags.Static) };
-        object[] old = Array.ConvertAll(fields, field => field.GetValue(null));
+        object[] old = Array.ConvertAll(new[] { "renderTexture", "renderTextureBlitDestinationTexture" },
+                                        name => typeof(ScreenshotUtility).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
 
         ScreenshotUtility.RenderCamera(camera, null, 3, 2, 1, false, false);
 
