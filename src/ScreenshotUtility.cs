@@ -73,15 +73,15 @@ namespace DranoNex.ScreenshotCreator
             Rect oldRect = new Rect(0.0f, 0.0f, 1.0f, 1.0f);
 
             // Width 800 at scale 2 gives a 1600-pixel-wide texture.
-            int texWidth = (int)(width * scale);
-            int textHeight = (int)(height * scale);
+            int texWidth = width * scale;
+            int texHeight = height * scale;
 
             // The result is -1 with anti-aliasing off, the quality setting's sample count when
             // that is above zero, and otherwise 1.
             int renderTextureMSAA = useAntiAliasing ? QualitySettings.antiAliasing > 0 ? QualitySettings.antiAliasing : 1 : -1;
 
             // create a temporary render texture if needed
-            if (renderTexture == null || renderTexture.width != texWidth || renderTexture.height != textHeight || renderTextureAntiAliasing != renderTextureMSAA)
+            if (renderTexture == null || renderTexture.width != texWidth || renderTexture.height != texHeight || renderTextureAntiAliasing != renderTextureMSAA)
             {
                 // free the previous textures before replacing them
                 if (renderTexture != null)
@@ -91,8 +91,8 @@ namespace DranoNex.ScreenshotCreator
                 }
 
                 // allocate the render texture and the texture
-                renderTexture = new RenderTexture(texWidth, textHeight, 32, RenderTextureFormat.ARGB32);
-                renderTextureBlitDestinationTexture = new RenderTexture(texWidth, textHeight, 32, RenderTextureFormat.ARGB32);
+                renderTexture = new RenderTexture(texWidth, texHeight, 32, RenderTextureFormat.ARGB32);
+                renderTextureBlitDestinationTexture = new RenderTexture(texWidth, texHeight, 32, RenderTextureFormat.ARGB32);
             }
 
             // Anti-aliasing can only be applied before the texture is created, so it is set just
