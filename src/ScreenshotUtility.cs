@@ -70,7 +70,7 @@ namespace DranoNex.ScreenshotCreator
 
             // A full-viewport rect, so the base camera fills the whole texture even if it normally
             // draws to part of the screen.
-            Rect oldRect = new Rect(0.0f, 0.0f, 1.0f, 1.0f);
+            Rect fullViewportRect = new Rect(0.0f, 0.0f, 1.0f, 1.0f);
 
             // Width 800 at scale 2 gives a 1600-pixel-wide texture.
             int texWidth = width * scale;
@@ -127,7 +127,7 @@ namespace DranoNex.ScreenshotCreator
             Rect oldCameraRect = camera.rect;
             // The base camera's viewport is forced to full size here, and the old rect is put back
             // once reading is done.
-            camera.rect = oldRect;
+            camera.rect = fullViewportRect;
             
             // render the game camera
             camera.RenderDontRestore();
